@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Threading;
 using CalveVia.Licensing;
+using SYRETOR;
 
 namespace CALVEVIA_MACROPAD
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using NAudio.CoreAudioApi;
+using SYRETOR;
 
 namespace CALVEVIA_MACROPAD
 {

@@ -26,6 +26,8 @@ public sealed record OnlineLicenseValidationResult(
     public static OnlineLicenseValidationResult Ok() => new(true, string.Empty, string.Empty);
 }
 
+public sealed record OnlineLicenseServerSettings(string Endpoint);
+
 internal sealed record SignedOnlineStatus(
     string LicenseId,
     string ComputerHash,

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Linq;
+using CALVEVIA_MACROPAD;
 
 namespace SYRETOR
 {
@@ -17,7 +18,7 @@ namespace SYRETOR
         /// </summary>
         private readonly bool allowMultiAction;
         [DllImport("sas.dll", EntryPoint = "SendSAS")]
-        private static extern void SendSAS(bool asUser);
+        internal static extern void SendSAS(bool asUser);
 
         /// <summary>
         /// Maps a key name to its Windows virtual-key code and returns 0 for any name it does not
@@ -25,7 +26,7 @@ namespace SYRETOR
         /// aliases map to the same codes as their English names. Matching is case-sensitive, so
         /// callers must pass uppercase text: "a" returns 0 while "A" returns 0x41.
         /// </summary>
-        private static byte ObterTeclaComandoPersonalizado(string tecla)
+        internal static byte ObterTeclaComandoPersonalizado(string tecla)
         {
             switch (tecla)
             {
@@ -81,7 +82,33 @@ namespace SYRETOR
         /// </summary>
         public string SelectedAction { get; private set; } = string.Empty;
         public IntegrationAction? SelectedIntegrationAction { get; private set; }
-        public IntegrationAction? ExistingIntegrationAction { get; set; }
+        private IntegrationAction? existingIntegrationAction;
+        /// <summary>
+        /// Callers set this after the constructor has run, so its preselection runs here.
+        /// </summary>
+        public IntegrationAction? ExistingIntegrationAction
+        {
+            get => existingIntegrationAction;
+            set
+            {
+                existingIntegrationAction = value;
+                // An existing APP_AUDIO action preselects its app, but only when it carries a
+                // "process" entry.
+                if (value?.Type.Equals("APP_AUDIO", StringComparison.OrdinalIgnoreCase) == true
+                    && value.Parameters.TryGetValue("process", out string? process))
+                {
+                    selectedAudioProcess = process;
+                    // TryGetValue sets the out value to null when the key is missing, which is why
+                    // the two fields are reset with ??= just below.
+                    value.Parameters.TryGetValue("display", out selectedAudioDisplay);
+                    value.Parameters.TryGetValue("path", out selectedAudioPath);
+                    // A missing display name falls back to the process name.
+                    selectedAudioDisplay ??= process;
+                    selectedAudioPath ??= string.Empty;
+                    UpdateSelectedAudioAppText();
+                }
+            }
+        }
 
         private string selectedAudioProcess = string.Empty;
         private string selectedAudioDisplay = string.Empty;
@@ -126,6 +153,8 @@ namespace SYRETOR
             ScreenOpenRecordingsButton.Content = LanguageManager.T("ABRIR PASTA DE GRAVAÇÕES", "OPEN RECORDINGS FOLDER");
             AudioMuteMicButton.Content = LanguageManager.T("SILENCIAR / REATIVAR MICROFONE", "MUTE / UNMUTE MICROPHONE");
             AudioMuteButton.Content = LanguageManager.T("SILENCIAR / REATIVAR ÁUDIO", "MUTE / UNMUTE AUDIO");
+            AplicarIconeAcao("MUTE MIC", (string)AudioMuteMicButton.Content);
+            AplicarIconeAcao("MUTE AUDIO", (string)AudioMuteButton.Content);
             AudioPlayPauseButton.Content = "PLAY / PAUSE";
             AudioNextButton.Content = LanguageManager.T("FAIXA SEGUINTE", "NEXT TRACK");
             AudioPreviousButton.Content = LanguageManager.T("FAIXA ANTERIOR", "PREVIOUS TRACK");
@@ -198,22 +227,6 @@ namespace SYRETOR
                     MultiActionCategoryButton.Click += (s, e) => OpenMultiAction();
                 }
                 MouseControlCategoryButton.Click += (s, e) => OpenMouseControl();
-            }
-
-            // An existing APP_AUDIO action preselects its app, but only when it carries a
-            // "process" entry.
-            if (ExistingIntegrationAction?.Type.Equals("APP_AUDIO", StringComparison.OrdinalIgnoreCase) == true
-                && ExistingIntegrationAction.Parameters.TryGetValue("process", out string? process))
-            {
-                selectedAudioProcess = process;
-                // TryGetValue sets the out value to null when the key is missing, which is why the
-                // two fields are reset with ??= just below.
-                ExistingIntegrationAction.Parameters.TryGetValue("display", out selectedAudioDisplay);
-                ExistingIntegrationAction.Parameters.TryGetValue("path", out selectedAudioPath);
-                // A missing display name falls back to the process name.
-                selectedAudioDisplay ??= process;
-                selectedAudioPath ??= string.Empty;
-                UpdateSelectedAudioAppText();
             }
 
             // Free edition: any per-app audio handlers already attached are removed and the PRO

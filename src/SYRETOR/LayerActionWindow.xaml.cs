@@ -33,7 +33,7 @@ namespace SYRETOR
         private void Action_Click(object sender, RoutedEventArgs e)
         {
             if (sender is not Button b || b.Tag is not string tag) return;
-            // Command is the button Tag: "1" to "4", "NEXT" or "PREVIOUS".
+            // Command is the button Tag: "layer1" to "layer4", "NEXT" or "PREVIOUS".
             Action = new IntegrationAction { Type = "LAYER", Command = tag, Parameters = new Dictionary<string, string>() };
             DialogResult = true;
         }

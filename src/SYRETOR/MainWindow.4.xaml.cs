@@ -18,6 +18,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using HidSharp;
+using CALVEVIA_MACROPAD;
 
 namespace SYRETOR
 {

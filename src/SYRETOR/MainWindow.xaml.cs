@@ -370,6 +370,43 @@ public partial class MainWindow : Window
         }
     }
 
+    private void ThemeButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (MacropadVersionManager.IsBasic)
+        {
+            MostrarFuncaoPro();
+            return;
+        }
+
+        var menu = new System.Windows.Controls.ContextMenu
+        {
+            PlacementTarget = ThemeButton,
+            Placement = System.Windows.Controls.Primitives.PlacementMode.Top
+        };
+        menu.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "ThemeDarkBackground");
+        menu.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty, "ElectricBlue");
+
+        // The labels are LanguageManager's emoji colour names.
+        foreach (var (rotulo, cor) in new[] { ("🔵 AZUL", "#00AFFF"), ("🔴 VERMELHO", "#FF3B3B"), ("🟢 VERDE", "#00E676"), ("🟣 ROXO", "#A855F7"), ("🟠 LARANJA", "#FF8C1A") })
+        {
+            var item = new System.Windows.Controls.MenuItem
+            {
+                Header = LanguageManager.T(rotulo),
+                IsCheckable = true,
+                IsChecked = cor.Equals(CorTema, StringComparison.OrdinalIgnoreCase),
+                Style = (Style)FindResource("ProfileMenuItem")
+            };
+            item.Click += (_, _) =>
+            {
+                AplicarTema(cor);
+                GuardarConfiguracaoInterna(false);
+            };
+            menu.Items.Add(item);
+        }
+
+        menu.IsOpen = true;
+    }
+
     private void AplicarInterfaceDaVersao()
     {
         if (MacropadVersionManager.ButtonCount == 9)
@@ -1005,7 +1042,15 @@ public partial class MainWindow : Window
     {
         try
         {
-            ConfigurarBotaoMacropad(numeroBotao);
+            // PRO chooses the action type per key (macropad, OBS, Discord, Spotify) first.
+            if (MacropadVersionManager.IsPro)
+            {
+                ConfigurarBotaoPerfilHibrido(numeroBotao);
+            }
+            else
+            {
+                ConfigurarBotaoMacropad(numeroBotao);
+            }
         }
         catch (Exception ex)
         {
