@@ -13,7 +13,7 @@ namespace SYRETOR
         public LayerActionWindow()
         {
             InitializeComponent();
-            ApplyTheme();
+            ApplyTheme(Resources);
             ApplyLanguage();
         }
 
@@ -40,15 +40,16 @@ namespace SYRETOR
 
         private void Close_Click(object sender, RoutedEventArgs e) => DialogResult = false;
 
-        private void ApplyTheme()
+        // The dialogs that share this look set their resources through it too.
+        internal static void ApplyTheme(ResourceDictionary resources)
         {
             try
             {
                 // A bad colour keeps the XAML default brushes, since the exception is swallowed.
                 var accent = (Color)ColorConverter.ConvertFromString(string.IsNullOrWhiteSpace(MainWindow.CorTema) ? "#00AFFF" : MainWindow.CorTema);
-                Resources["Accent"] = new SolidColorBrush(accent);
-                Resources["Dark"] = new SolidColorBrush(Shade(accent, .11, 4));
-                Resources["ButtonBg"] = new SolidColorBrush(Shade(accent, .25, 10));
+                resources["Accent"] = new SolidColorBrush(accent);
+                resources["Dark"] = new SolidColorBrush(Shade(accent, .11, 4));
+                resources["ButtonBg"] = new SolidColorBrush(Shade(accent, .25, 10));
             }
             catch { }
         }

@@ -14,7 +14,7 @@ namespace SYRETOR
         public LinkWindow()
         {
             InitializeComponent();
-            ApplyTheme();
+            LayerActionWindow.ApplyTheme(Resources);
             PromptText.Text = LanguageManager.T("Introduza o link:");
             SaveButton.Content = LanguageManager.T("GUARDAR");
             Loaded += (_, _) => LinkBox.Focus();
@@ -41,21 +41,5 @@ namespace SYRETOR
         }
 
         private void Close_Click(object sender, RoutedEventArgs e) => DialogResult = false;
-
-        private void ApplyTheme()
-        {
-            try
-            {
-                // A bad colour keeps the XAML default brushes.
-                var accent = (Color)ColorConverter.ConvertFromString(string.IsNullOrWhiteSpace(MainWindow.CorTema) ? "#00AFFF" : MainWindow.CorTema);
-                Resources["Accent"] = new SolidColorBrush(accent);
-                Resources["Dark"] = new SolidColorBrush(Shade(accent, .11, 4));
-                Resources["ButtonBg"] = new SolidColorBrush(Shade(accent, .25, 10));
-            }
-            catch { }
-        }
-
-        private static Color Shade(Color c, double f, byte min) =>
-            Color.FromRgb((byte)Math.Clamp(Math.Round(c.R * f), min, 255), (byte)Math.Clamp(Math.Round(c.G * f), min, 255), (byte)Math.Clamp(Math.Round(c.B * f), min, 255));
     }
 }

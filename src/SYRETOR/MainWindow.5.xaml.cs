@@ -56,8 +56,6 @@ namespace SYRETOR
         private static System.Threading.Timer? altTabReleaseTimer;
 
         private static readonly HttpClient httpFavicon = new() { Timeout = TimeSpan.FromSeconds(8) };
-        // Favicons already fetched, by URL, so redrawing the keys does not fetch them again.
-        private static readonly Dictionary<string, ImageSource> faviconsCarregados = new(StringComparer.OrdinalIgnoreCase);
 
         [StructLayout(LayoutKind.Sequential)]
         private struct RECT
@@ -401,23 +399,18 @@ namespace SYRETOR
         {
             try
             {
-                if (!faviconsCarregados.TryGetValue(url, out ImageSource? imagem))
-                {
-                    if (!Uri.TryCreate(NormalizarUrl(url), UriKind.Absolute, out Uri? endereco)) return;
+                if (!Uri.TryCreate(NormalizarUrl(url), UriKind.Absolute, out Uri? endereco)) return;
 
-                    byte[] dados = await httpFavicon.GetByteArrayAsync(new Uri(endereco, "/favicon.ico"));
-                    var bitmap = new BitmapImage();
-                    using (var fluxo = new MemoryStream(dados))
-                    {
-                        bitmap.BeginInit();
-                        bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                        bitmap.StreamSource = fluxo;
-                        bitmap.EndInit();
-                    }
-                    bitmap.Freeze();
-                    imagem = bitmap;
-                    faviconsCarregados[url] = imagem;
+                byte[] dados = await httpFavicon.GetByteArrayAsync(new Uri(endereco, "/favicon.ico"));
+                var imagem = new BitmapImage();
+                using (var fluxo = new MemoryStream(dados))
+                {
+                    imagem.BeginInit();
+                    imagem.CacheOption = BitmapCacheOption.OnLoad;
+                    imagem.StreamSource = fluxo;
+                    imagem.EndInit();
                 }
+                imagem.Freeze();
 
                 if (!string.Equals(icone.Tag as string, url, StringComparison.Ordinal)) return;
 

@@ -16,7 +16,7 @@ namespace SYRETOR
         public MouseControlWindow()
         {
             InitializeComponent();
-            ApplyTheme();
+            LayerActionWindow.ApplyTheme(Resources);
             TitleText.Text = LanguageManager.T("CONTROLO DO RATO", "MOUSE CONTROL");
             LeftClickButton.Content = LanguageManager.T("CLIQUE ESQUERDO", "LEFT CLICK");
             RightClickButton.Content = LanguageManager.T("CLIQUE DIREITO", "RIGHT CLICK");
@@ -39,21 +39,5 @@ namespace SYRETOR
         }
 
         private void Close_Click(object sender, RoutedEventArgs e) => DialogResult = false;
-
-        private void ApplyTheme()
-        {
-            try
-            {
-                // A bad colour keeps the XAML default brushes.
-                var accent = (Color)ColorConverter.ConvertFromString(string.IsNullOrWhiteSpace(MainWindow.CorTema) ? "#00AFFF" : MainWindow.CorTema);
-                Resources["Accent"] = new SolidColorBrush(accent);
-                Resources["Dark"] = new SolidColorBrush(Shade(accent, .11, 4));
-                Resources["ButtonBg"] = new SolidColorBrush(Shade(accent, .25, 10));
-            }
-            catch { }
-        }
-
-        private static Color Shade(Color c, double f, byte min) =>
-            Color.FromRgb((byte)Math.Clamp(Math.Round(c.R * f), min, 255), (byte)Math.Clamp(Math.Round(c.G * f), min, 255), (byte)Math.Clamp(Math.Round(c.B * f), min, 255));
     }
 }

@@ -22,7 +22,7 @@ namespace SYRETOR
         public ObsActionWindow(IntegrationAction? existing)
         {
             InitializeComponent();
-            ApplyTheme();
+            LayerActionWindow.ApplyTheme(Resources);
             ActionLabel.Text = LanguageManager.T("Ação", "Action");
             SceneLabel.Text = LanguageManager.T("Nome da cena", "Scene name");
             SourceLabel.Text = LanguageManager.T("Nome da fonte", "Source name");
@@ -115,21 +115,5 @@ namespace SYRETOR
         }
 
         private void Close_Click(object sender, RoutedEventArgs e) => DialogResult = false;
-
-        private void ApplyTheme()
-        {
-            try
-            {
-                // A bad colour keeps the XAML default brushes.
-                var accent = (Color)ColorConverter.ConvertFromString(string.IsNullOrWhiteSpace(MainWindow.CorTema) ? "#00AFFF" : MainWindow.CorTema);
-                Resources["Accent"] = new SolidColorBrush(accent);
-                Resources["Dark"] = new SolidColorBrush(Shade(accent, .11, 4));
-                Resources["ButtonBg"] = new SolidColorBrush(Shade(accent, .25, 10));
-            }
-            catch { }
-        }
-
-        private static Color Shade(Color c, double f, byte min) =>
-            Color.FromRgb((byte)Math.Clamp(Math.Round(c.R * f), min, 255), (byte)Math.Clamp(Math.Round(c.G * f), min, 255), (byte)Math.Clamp(Math.Round(c.B * f), min, 255));
     }
 }

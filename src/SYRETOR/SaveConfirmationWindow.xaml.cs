@@ -28,27 +28,11 @@ namespace SYRETOR
         private SaveConfirmationWindow(string messagePt, string messageEn, string heading)
         {
             InitializeComponent();
-            ApplyTheme();
+            LayerActionWindow.ApplyTheme(Resources);
             TitleText.Text = heading;
             MessageText.Text = LanguageManager.T(messagePt, messageEn);
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e) => DialogResult = true;
-
-        private void ApplyTheme()
-        {
-            try
-            {
-                // A bad colour keeps the XAML default brushes.
-                var accent = (Color)ColorConverter.ConvertFromString(string.IsNullOrWhiteSpace(MainWindow.CorTema) ? "#00AFFF" : MainWindow.CorTema);
-                Resources["Accent"] = new SolidColorBrush(accent);
-                Resources["Dark"] = new SolidColorBrush(Shade(accent, .11, 4));
-                Resources["ButtonBg"] = new SolidColorBrush(Shade(accent, .25, 10));
-            }
-            catch { }
-        }
-
-        private static Color Shade(Color c, double f, byte min) =>
-            Color.FromRgb((byte)Math.Clamp(Math.Round(c.R * f), min, 255), (byte)Math.Clamp(Math.Round(c.G * f), min, 255), (byte)Math.Clamp(Math.Round(c.B * f), min, 255));
     }
 }
