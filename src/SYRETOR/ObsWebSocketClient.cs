@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -58,7 +59,9 @@ namespace SYRETOR
                         $"OBS is not running or its WebSocket server is off ({host}:{port})."));
                 }
 
-                await IdentifyAsync(socket, Parameter(action, "password", ""), timeout.Token);
+                // The password is used exactly as ObsActionWindow stored it (not trimmed).
+                string password = action.Parameters?.GetValueOrDefault("password") ?? "";
+                await IdentifyAsync(socket, password, timeout.Token);
                 JsonElement response = await RequestAsync(socket, request.Type, request.Data, timeout.Token);
                 if (command is "source_show" or "source_hide")
                 {
