@@ -4,7 +4,6 @@ using System.IO;
 using System.Security;
 using System.Security.Cryptography;
 using System.Windows;
-using System.Windows.Media;
 using CalveVia.Licensing;
 using SYRETOR;
 
@@ -22,7 +21,7 @@ namespace CALVEVIA_MACROPAD
         public LicenseActivationWindow()
         {
             InitializeComponent();
-            ApplyTheme();
+            LayerActionWindow.ApplyTheme(Resources);
             TitleText.Text = LanguageManager.T("ATIVAR LICENÇA PRO", "ACTIVATE PRO LICENSE");
             HelpText.Text = LanguageManager.T(
                 "Envia o código deste computador à CALVEVIA e introduz o ID de licença que recebeste. A ativação precisa de Internet.",
@@ -109,23 +108,5 @@ namespace CALVEVIA_MACROPAD
             e.Cancel = busy;
             base.OnClosing(e);
         }
-
-        private void ApplyTheme()
-        {
-            try
-            {
-                var c = (Color)ColorConverter.ConvertFromString(string.IsNullOrWhiteSpace(MainWindow.CorTema) ? "#00AFFF" : MainWindow.CorTema);
-                Resources["Accent"] = new SolidColorBrush(c);
-                Resources["Dark"] = new SolidColorBrush(Shade(c, .11, 4));
-                Resources["ButtonBg"] = new SolidColorBrush(Shade(c, .25, 10));
-                Resources["TextBoxBg"] = new SolidColorBrush(Shade(c, .075, 4));
-            }
-            catch { }
-        }
-
-        private static Color Shade(Color c, double f, byte min) => Color.FromRgb(
-            (byte)Math.Clamp(Math.Round(c.R * f), min, 255),
-            (byte)Math.Clamp(Math.Round(c.G * f), min, 255),
-            (byte)Math.Clamp(Math.Round(c.B * f), min, 255));
     }
 }
