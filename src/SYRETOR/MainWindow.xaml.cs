@@ -201,6 +201,7 @@ public partial class MainWindow : Window
         SaveConfigText.Text = LanguageManager.T("GUARDAR", "SAVE");
         ProfilesText.Text = LanguageManager.T("PERFIS", "PROFILES");
         ResetText.Text = LanguageManager.T("RESET", "RESET");
+        ThemeButton.Content = LanguageManager.T("TEMA", "THEME");
         AplicarTema(CorTema);
         // Both links start shown as disconnected. Real state comes only from the readers started
         // in Loaded.
