@@ -738,7 +738,8 @@ namespace SYRETOR
         private void CustomCommandButton_Click(object sender, RoutedEventArgs e)
         {
             Brush fundoTema = Resources["ThemeDarkBackground"] as Brush ?? new SolidColorBrush(Color.FromRgb(20, 5, 15));
-            Brush corTema = Resources["ThemeColor"] as Brush ?? new SolidColorBrush(Color.FromRgb(0, 175, 255));
+            Brush corTema = Resources["ThemeColor"] as Brush ??
+                            (Resources["ThemeColor"] is Color corOriginal ? new SolidColorBrush(corOriginal) : new SolidColorBrush(Color.FromRgb(0, 175, 255)));
 
             Window janela = new Window
             {

@@ -60,6 +60,7 @@ namespace SYRETOR
                 }
                 catch
                 {
+                    newRecorder.Dispose();
                     recorder = null;
                     currentFile = null;
                     isRecording = false;
@@ -87,6 +88,8 @@ namespace SYRETOR
 
         private static void ResetAfterRecording(Recorder source)
         {
+            // Every finished recorder is released, also one that a newer recorder has replaced.
+            source.Dispose();
             lock (Sync)
             {
                 if (!ReferenceEquals(recorder, source)) return;

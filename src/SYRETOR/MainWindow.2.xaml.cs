@@ -57,6 +57,7 @@ namespace SYRETOR
             texto.Foreground = Brushes.White;
             texto.Width = double.NaN; texto.Height = double.NaN; texto.MinHeight = 0;
             texto.Margin = new Thickness(0);
+            texto.RenderTransform = Transform.Identity;
             texto.HorizontalAlignment = HorizontalAlignment.Center;
             texto.VerticalAlignment = VerticalAlignment.Center;
             texto.TextAlignment = TextAlignment.Center;

@@ -60,7 +60,8 @@ public partial class MainWindow : Window
 
                 // Every Process returned here is disposed, including the ones skipped after a
                 // failure.
-                foreach (Process process in Process.GetProcessesByName(processBaseName))
+                Process[] processos = Process.GetProcessesByName(processBaseName);
+                foreach (Process process in processos)
                 {
                     using (process)
                     {
@@ -75,6 +76,8 @@ public partial class MainWindow : Window
                                 ImageSource icon = ObterIconeExe(exePath);
                                 if (icon != null)
                                 {
+                                    // The processes not yet reached are disposed before returning.
+                                    foreach (Process restante in processos) restante.Dispose();
                                     return icon;
                                 }
                             }

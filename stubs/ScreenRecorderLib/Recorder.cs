@@ -1,6 +1,6 @@
 // Stand-in for the ScreenRecorderLib package (a Windows screen recorder), which no registry here serves.
 // It holds only what FullScreenRecorder calls: Record creates the output file, Stop raises
-// OnRecordingComplete. It captures nothing.
+// OnRecordingComplete, Dispose drops the handlers and the file. It captures nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -50,7 +50,7 @@ namespace ScreenRecorderLib
         public string FilePath { get; }
     }
 
-    public class Recorder
+    public class Recorder : IDisposable
     {
         private readonly RecorderOptions options;
         private string? filePath;
@@ -79,6 +79,13 @@ namespace ScreenRecorderLib
             var path = filePath;
             filePath = null;
             OnRecordingComplete?.Invoke(this, new RecordingCompleteEventArgs(path));
+        }
+
+        public void Dispose()
+        {
+            filePath = null;
+            OnRecordingComplete = null;
+            OnRecordingFailed = null;
         }
     }
 }
