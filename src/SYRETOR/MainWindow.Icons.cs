@@ -660,7 +660,7 @@ public partial class MainWindow : Window
         {
             shellLinkObject = new ShellLink();
             ((System.Runtime.InteropServices.ComTypes.IPersistFile)shellLinkObject).Load(caminhoAtalho, 0);
-            IShellLinkIconW shellLink = (IShellLinkIconW)shellLinkObject;
+            IShellLinkW shellLink = (IShellLinkW)shellLinkObject;
             try
             {
                 // Resolve may fail for a moved or missing target. The error is swallowed because

@@ -148,7 +148,7 @@ namespace SYRETOR
             {
                 shellLinkObj = new ShellLink();
                 ((System.Runtime.InteropServices.ComTypes.IPersistFile)shellLinkObj).Load(caminhoAtalho, 0);
-                IShellLinkIconW shellLink = (IShellLinkIconW)shellLinkObj;
+                IShellLinkW shellLink = (IShellLinkW)shellLinkObj;
 
                 // Resolve sem UI (SLR_NO_UI)
                 try
@@ -360,7 +360,7 @@ namespace SYRETOR
             {
                 shellLinkObj = new ShellLink();
                 ((System.Runtime.InteropServices.ComTypes.IPersistFile)shellLinkObj).Load(caminhoAtalho, 0);
-                IShellLinkIconW shellLink = (IShellLinkIconW)shellLinkObj;
+                IShellLinkW shellLink = (IShellLinkW)shellLinkObj;
                 try
                 {
                     shellLink.Resolve(IntPtr.Zero, 0x00000001);
@@ -579,7 +579,7 @@ namespace SYRETOR
 
                 // Alguns .lnk de apps Windows Store já trazem o alvo resolvido (targetParsingPath); o FileInfo retorna ficheiro vazio.
                 // O IDList do ShellLink resolve o alvo direto e devolve o ícone completo da loja.
-                var shellLink = (IShellLinkIconW)new ShellLink();
+                var shellLink = (IShellLinkW)new ShellLink();
                 IntPtr idlistPtr = IntPtr.Zero;
                 try
                 {
