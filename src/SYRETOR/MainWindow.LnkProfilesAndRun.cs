@@ -277,12 +277,12 @@ namespace SYRETOR
             int idx = normalizado.IndexOf(prefixoApps, StringComparison.OrdinalIgnoreCase);
             if (idx >= 0)
             {
-                int barras = normalizado.IndexOf('\\', idx + prefixoApps.Length);
-                // The check barras + 1 < Length rejects a path that ends right at the backslash,
+                int indiceBarra = normalizado.IndexOf('\\', idx + prefixoApps.Length);
+                // The check indiceBarra + 1 < Length rejects a path that ends right at the backslash,
                 // so Substring never yields an empty id from it.
-                if (barras >= 0 && barras + 1 < normalizado.Length)
+                if (indiceBarra >= 0 && indiceBarra + 1 < normalizado.Length)
                 {
-                    string aumid = normalizado.Substring(barras + 1).Trim();
+                    string aumid = normalizado.Substring(indiceBarra + 1).Trim();
                     return string.IsNullOrWhiteSpace(aumid) ? null : aumid;
                 }
             }
@@ -705,8 +705,8 @@ namespace SYRETOR
     // ════════════════ RESET PARA ESTADO DE FÁBRICA ════════════════
     private void ResetButton_Click(object sender, RoutedEventArgs e)
     {
-        var rw = new ResetConfirmationWindow(MacropadVersionManager.ButtonCount) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        if (rw.ShowDialog() != true)
+        var resetWindow = new ResetConfirmationWindow(MacropadVersionManager.ButtonCount) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        if (resetWindow.ShowDialog() != true)
         {
             return;
         }

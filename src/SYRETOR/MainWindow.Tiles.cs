@@ -186,10 +186,10 @@ namespace SYRETOR
 
                 // Any other integration type gets a generic icon by type name. Its label uses a
                 // slightly larger font (11) and a narrower width (100) than the app branches.
-                ImageSource iconeSeguidor = ObterIconeIntegracao(integration.Type);
-                if (iconeSeguidor != null)
+                ImageSource integracaoIcone = ObterIconeIntegracao(integration.Type);
+                if (integracaoIcone != null)
                 {
-                    icone.Source = iconeSeguidor;
+                    icone.Source = integracaoIcone;
                     icone.Visibility = Visibility.Visible;
                     icone.Width = 54;
                     icone.Height = 54;
@@ -198,11 +198,11 @@ namespace SYRETOR
                     icone.VerticalAlignment = VerticalAlignment.Center;
                     icone.Margin = new Thickness(0, 2, 0, 1);
 
-                    string seguidorRotulo = ObterRotuloIntegracao(integration);
-                    if (!string.IsNullOrWhiteSpace(seguidorRotulo))
+                    string integracaoRotulo = ObterRotuloIntegracao(integration);
+                    if (!string.IsNullOrWhiteSpace(integracaoRotulo))
                     {
                         texto.Visibility = Visibility.Visible;
-                        texto.Text = seguidorRotulo;
+                        texto.Text = integracaoRotulo;
                         texto.FontFamily = new FontFamily("Segoe UI");
                         texto.FontSize = 11;
                         texto.FontWeight = FontWeights.SemiBold;
@@ -442,7 +442,7 @@ namespace SYRETOR
 
             // Media names are matched after upper-casing, so any casing of "Play / Pause" maps to
             // the same glyph.
-            string? icone_txt = acao.ToUpperInvariant() switch
+            string? simboloMultimedia = acao.ToUpperInvariant() switch
             {
                 "PLAY / PAUSE" => "⏯",
                 "NEXT TRACK" => "⏭",
@@ -453,10 +453,10 @@ namespace SYRETOR
                 _ => null
             };
 
-            if (icone_txt != null)
+            if (simboloMultimedia != null)
             {
                 texto.Visibility = Visibility.Visible;
-                texto.Text = icone_txt;
+                texto.Text = simboloMultimedia;
                 // Volume glyphs are colour emoji, so they use the emoji font at 54 points. The
                 // transport symbols use Segoe UI Symbol at 62.
                 texto.FontFamily = new FontFamily(acao.StartsWith("VOLUME", StringComparison.OrdinalIgnoreCase) ? "Segoe UI Emoji" : "Segoe UI Symbol");

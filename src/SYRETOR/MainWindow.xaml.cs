@@ -332,27 +332,27 @@ public partial class MainWindow : Window
 
         try
         {
-            Color cor1 = (Color)ColorConverter.ConvertFromString(cor);
+            Color corBase = (Color)ColorConverter.ConvertFromString(cor);
             // CorTema is set only after the parse succeeds, so an invalid colour is never stored.
             CorTema = cor;
 
-            Resources["ThemeColor"] = cor1;
-            Resources["ElectricBlue"] = new SolidColorBrush(cor1);
+            Resources["ThemeColor"] = corBase;
+            Resources["ElectricBlue"] = new SolidColorBrush(corBase);
 
             // The dark shade is 16% of each channel, clamped. For example, #00AFFF gives R 0→3, G
             // 175×0.16=28, B 255×0.16=40.8→40.
             Color escuro = Color.FromRgb(
-                (byte)Math.Clamp(cor1.R * 0.16, 3, 45),
-                (byte)Math.Clamp(cor1.G * 0.16, 4, 45),
-                (byte)Math.Clamp(cor1.B * 0.16, 7, 50)
+                (byte)Math.Clamp(corBase.R * 0.16, 3, 45),
+                (byte)Math.Clamp(corBase.G * 0.16, 4, 45),
+                (byte)Math.Clamp(corBase.B * 0.16, 7, 50)
             );
 
             // The button shade is 25% with its own clamps. For #00AFFF: R 0→8, G 43.75→43, B
             // 63.75→63.
             Color botao = Color.FromRgb(
-                (byte)Math.Clamp(cor1.R * 0.25, 8, 65),
-                (byte)Math.Clamp(cor1.G * 0.25, 9, 65),
-                (byte)Math.Clamp(cor1.B * 0.25, 12, 70)
+                (byte)Math.Clamp(corBase.R * 0.25, 8, 65),
+                (byte)Math.Clamp(corBase.G * 0.25, 9, 65),
+                (byte)Math.Clamp(corBase.B * 0.25, 12, 70)
             );
 
             Resources["ThemeDarkColor"] = escuro;

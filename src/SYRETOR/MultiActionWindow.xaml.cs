@@ -281,15 +281,15 @@ public partial class MultiActionWindow : Window
         {
             // An empty theme value falls back to the default accent; a value the converter cannot
             // parse throws, and the catch keeps the XAML colours.
-            Color a = (Color)ColorConverter.ConvertFromString(string.IsNullOrWhiteSpace(MainWindow.CorTema) ? "#00AFFF" : MainWindow.CorTema);
-            Resources["Accent"] = new SolidColorBrush(a);
-            Resources["Dark"] = new SolidColorBrush(Shade(a, 0.11, 4));
-            Resources["ButtonBg"] = new SolidColorBrush(Shade(a, 0.25, 10));
-            Resources["ListBg"] = new SolidColorBrush(Shade(a, 0.09, 3));
-            Resources["ItemBg"] = new SolidColorBrush(Shade(a, 0.17, 7));
-            Resources["ItemSelectedBg"] = new SolidColorBrush(Shade(a, 0.34, 12));
-            Resources["FieldBorder"] = new SolidColorBrush(Shade(a, 0.48, 18));
-            Resources["MutedText"] = new SolidColorBrush(Tint(a, 0.72));
+            Color accent = (Color)ColorConverter.ConvertFromString(string.IsNullOrWhiteSpace(MainWindow.CorTema) ? "#00AFFF" : MainWindow.CorTema);
+            Resources["Accent"] = new SolidColorBrush(accent);
+            Resources["Dark"] = new SolidColorBrush(Shade(accent, 0.11, 4));
+            Resources["ButtonBg"] = new SolidColorBrush(Shade(accent, 0.25, 10));
+            Resources["ListBg"] = new SolidColorBrush(Shade(accent, 0.09, 3));
+            Resources["ItemBg"] = new SolidColorBrush(Shade(accent, 0.17, 7));
+            Resources["ItemSelectedBg"] = new SolidColorBrush(Shade(accent, 0.34, 12));
+            Resources["FieldBorder"] = new SolidColorBrush(Shade(accent, 0.48, 18));
+            Resources["MutedText"] = new SolidColorBrush(Tint(accent, 0.72));
         }
         catch
         {
@@ -306,14 +306,15 @@ public partial class MultiActionWindow : Window
         (byte)System.Math.Clamp(System.Math.Round(c.B * f), min, 255));
 
     /// <summary>
-    /// Blends each channel toward white by a. With a 0.72, G 175 becomes 175·0.28 + 255·0.72 ≈ 233.
+    /// Blends each channel toward white by whiteAmount. With whiteAmount 0.72, G 175 becomes
+    /// 175·0.28 + 255·0.72 ≈ 233.
     /// </summary>
-    private static Color Tint(Color c, double a)
+    private static Color Tint(Color c, double whiteAmount)
     {
-        a = System.Math.Clamp(a, 0.0, 1.0);
+        whiteAmount = System.Math.Clamp(whiteAmount, 0.0, 1.0);
         return Color.FromRgb(
-            (byte)System.Math.Clamp(System.Math.Round(c.R * (1 - a) + 255 * a), 0, 255),
-            (byte)System.Math.Clamp(System.Math.Round(c.G * (1 - a) + 255 * a), 0, 255),
-            (byte)System.Math.Clamp(System.Math.Round(c.B * (1 - a) + 255 * a), 0, 255));
+            (byte)System.Math.Clamp(System.Math.Round(c.R * (1 - whiteAmount) + 255 * whiteAmount), 0, 255),
+            (byte)System.Math.Clamp(System.Math.Round(c.G * (1 - whiteAmount) + 255 * whiteAmount), 0, 255),
+            (byte)System.Math.Clamp(System.Math.Round(c.B * (1 - whiteAmount) + 255 * whiteAmount), 0, 255));
     }
 }
