@@ -160,7 +160,6 @@ namespace CALVEVIA_MACROPAD
             {
                 Browse_Click(this, new RoutedEventArgs());
                 if (string.IsNullOrWhiteSpace(appPath)) return;
-                subAction = (sender as Button)?.Tag as string;
                 if (subAction == null) return;
             }
             string target = appPath;

@@ -1043,8 +1043,8 @@ namespace SYRETOR
                 // Key.D5.ToString() gives "D5", which the lookup rejects, so top-row digits are
                 // turned into "5". Numpad digits give the same text, which means NumPad5 and D5
                 // are stored identically.
-                if (key >= Key.D0 && key <= Key.D9) keyText = ((int)(key - Key.D0)).ToString();
-                else if (key >= Key.NumPad0 && key <= Key.NumPad9) keyText = ((int)(key - Key.NumPad0)).ToString();
+                if (key >= Key.D0 && key <= Key.D9) keyText = (key - Key.D0).ToString();
+                else if (key >= Key.NumPad0 && key <= Key.NumPad9) keyText = (key - Key.NumPad0).ToString();
                 else if (key == Key.Enter) keyText = "ENTER";
                 else if (key == Key.Back) keyText = "BACKSPACE";
                 else if (key == Key.Escape) keyText = "ESC";

@@ -18,7 +18,7 @@ namespace SYRETOR
                 return MacropadHardware.XiaoEsp32S3;
             // The shared product name alone already matched XiaoEsp32S3 above when the serial is
             // exactly "IXVIVIA-TECH-MACROPAD"; only other non-empty serials reach this rule.
-            if (vendorId == 0x2886 && productId == 0x0056 &&
+            if (vendorId == 0x2886 && productId == MainWindow.IXVIVIA_PID &&
                 product == "IXVIVIA-TECH_USB-MACROPAD" && !string.IsNullOrEmpty(serial))
                 return MacropadHardware.Rp2040Zero;
             return MacropadHardware.Unknown;

@@ -26,7 +26,7 @@ namespace SYRETOR
             void Click(uint down, uint up)
             {
                 mouse_event(down, 0, 0, 0, UIntPtr.Zero);
-                System.Threading.Thread.Sleep(35);
+                Thread.Sleep(35);
                 mouse_event(up, 0, 0, 0, UIntPtr.Zero);
             }
 
@@ -37,7 +37,7 @@ namespace SYRETOR
                 case "double_click": Click(MOUSEEVENTF_LEFTDOWN, MOUSEEVENTF_LEFTUP);
                                      // The 80 ms gap between the two clicks keeps them separate
                                      // while still inside the double-click interval.
-                                     System.Threading.Thread.Sleep(80);
+                                     Thread.Sleep(80);
                                      Click(MOUSEEVENTF_LEFTDOWN, MOUSEEVENTF_LEFTUP); break;
                 case "middle_click": Click(MOUSEEVENTF_MIDDLEDOWN, MOUSEEVENTF_MIDDLEUP); break;
                 // One WHEEL_DELTA equals one wheel notch. A negative value scrolls down, toward
@@ -46,12 +46,12 @@ namespace SYRETOR
                 case "scroll_down":  mouse_event(MOUSEEVENTF_WHEEL, 0, 0, -WHEEL_DELTA, UIntPtr.Zero); break;
                 case "back":
                     mouse_event(MOUSEEVENTF_XDOWN, 0, 0, XBUTTON1, UIntPtr.Zero);
-                    System.Threading.Thread.Sleep(35);
+                    Thread.Sleep(35);
                     mouse_event(MOUSEEVENTF_XUP, 0, 0, XBUTTON1, UIntPtr.Zero);
                     break;
                 case "forward":
                     mouse_event(MOUSEEVENTF_XDOWN, 0, 0, XBUTTON2, UIntPtr.Zero);
-                    System.Threading.Thread.Sleep(35);
+                    Thread.Sleep(35);
                     mouse_event(MOUSEEVENTF_XUP, 0, 0, XBUTTON2, UIntPtr.Zero);
                     break;
                 // Hold/release variants: only press or only release the left button.
@@ -313,8 +313,7 @@ namespace SYRETOR
             // nome do processo pode ser outro. Combinamos o nome visível
             // (título/descrição/produto/processo da janela) com o nome final do
             // atalho, ignorando carateres que não sejam letras ou dígitos.
-            var actionPathForMatch = ObterParametroIntegracao(integration, "path");
-            string displayName = ObterNomeVisivelAppControl(actionPathForMatch);
+            string displayName = ObterNomeVisivelAppControl(ObterParametroIntegracao(integration, "path"));
             if (!string.IsNullOrWhiteSpace(displayName))
             {
                 var byDisplayName = windows

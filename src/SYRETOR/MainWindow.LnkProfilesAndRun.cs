@@ -936,10 +936,9 @@ namespace SYRETOR
                             }
                         }
 
-                        string? perfilCarregado = dados.PerfilAtivo ?? string.Empty;
                         // An unavailable or unknown saved profile falls back to WORK. The name is
                         // upper-cased so that later lookups in the switch blocks match.
-                        perfilAtivo = PerfilDisponivel(perfilCarregado) ? perfilCarregado.ToUpperInvariant() : "WORK";
+                        perfilAtivo = PerfilDisponivel(perfilGuardado) ? perfilGuardado.ToUpperInvariant() : "WORK";
                         CarregarPerfilAtivo();
                         return;
                     }
